@@ -6,7 +6,6 @@ using MelsaVex.Helper.Setting;
 using MelsaVex.Helper.Logger;
 using MelsaVex.Provider.DataType;
 using MelsaVex.Provider.ConfigProvider;
-using MelsaVex.Helper.ResourceManagement;
 
 
 namespace MelsaVex.Provider.ActivationHelper
@@ -58,7 +57,7 @@ namespace MelsaVex.Provider.ActivationHelper
                     "DeactiveTaskThread.Run()", 
                     "{0}", "Acquiring log file lock");
 
-                // Starts at InUse so the loop keeps polling; only OK proceeds, and any other lock
+                // Starts at InUse so the loop keeps polling; only Available proceeds, and any other lock
                 // result skips the whole update without calling Unlock.
                 enumLockResult eLockResult = enumLockResult.InUse;
                 // Retries every 200 ms with no upper bound, so this thread blocks for as long as
@@ -74,7 +73,7 @@ namespace MelsaVex.Provider.ActivationHelper
                     Thread.Sleep(200);
                 }
 
-                if (eLockResult == enumLockResult.OK)
+                if (eLockResult == enumLockResult.Available)
                 {
                     ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
                         "DeactiveTaskThread.Run()",
@@ -131,7 +130,7 @@ namespace MelsaVex.Provider.ActivationHelper
                        "DeactiveTaskThread.Run()",
                        "{0}", "Release the log file lock");
 
-                    // Unlock is reached only on the OK path or from the catch, so each Unlock
+                    // Unlock is reached only on the Available path or from the catch, so each Unlock
                     // pairs with a successful Lock.
                     m_BaseActivationManager.Unlock();
                 }

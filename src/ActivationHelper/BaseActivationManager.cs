@@ -62,13 +62,13 @@ namespace MelsaVex.Provider.ActivationHelper {
             m_ActivationTaskGroups = new ArrayList();
 
             // The log file sits in the folder holding ProdRegCS.dll. If the module path has no
-            // backslash, the filename stays empty, Lock fails on every try and nothing is loaded.
+            // directory separator, the filename stays empty, Lock fails on every try and nothing is loaded.
             Assembly curDLL = Assembly.GetExecutingAssembly();
             string strFilePath = curDLL.GetModule("ProdRegCS.dll").FullyQualifiedName;
-            int intPos = strFilePath.LastIndexOf("\\");
+            int intPos = strFilePath.LastIndexOf(Path.DirectorySeparatorChar);
             if(intPos != -1) {
                 strFilePath = strFilePath.Substring(0, intPos);
-                m_strFilename = strFilePath + "\\" + m_strActivationLogFilenameSuffix;
+                m_strFilename = strFilePath + Path.DirectorySeparatorChar + m_strActivationLogFilenameSuffix;
             }
 
             // Lock reports any open failure as InUse, so this loop makes 11 attempts (i runs 1 to

@@ -3,7 +3,6 @@ using System.Xml;
 
 using MelsaVex.Helper.Constant;
 using MelsaVex.Helper.Setting;
-using MelsaVex.Helper.EventSystem;
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Provider.ConfigProvider;
 using MelsaVex.Helper.Logger;
@@ -216,7 +215,7 @@ namespace MelsaVex.Provider.ActivationHelper
             if (!(string.IsNullOrEmpty(strUrl)))
             {
                 ISBURegistrator registrator = new ISBURegistrator();               
-                result = (registrator.SBURegister(strUrl))? enumActivationResult.OK : enumActivationResult.Failed;
+                result = (registrator.SBURegister(strUrl))? enumActivationResult.Successful : enumActivationResult.Failed;
             }
 
             return result;

@@ -1,10 +1,8 @@
 using MelsaVex.Helper.BaseThread;
 using MelsaVex.Helper.Logger;
 using MelsaVex.Helper.Setting;
-using MelsaVex.Helper.CryptographyService;
 using MelsaVex.Provider.DataType;
 using MelsaVex.Helper.DataObject;
-using MelsaVex.Helper.ResourceManagement;
 
 namespace MelsaVex.Provider.ActivationHelper
 {
@@ -15,6 +13,8 @@ namespace MelsaVex.Provider.ActivationHelper
         protected MasterActivationManager(string strOwner)
             : base(strOwner)
         {
+            m_MasterActivationScheduler = new MasterActivationScheduleThread(this);
+            m_MasterActivationScheduler.Start();
         }
 
         public static BaseActivationManager GetActivationManager(string strOwner)

@@ -1,13 +1,10 @@
 using System;
 using System.Collections;
 
-using MelsaVex.ISBNV3;
 using MelsaVex.Helper.BaseThread;
-using MelsaVex.Helper.Threading;
 using MelsaVex.Helper.Logger;
 
 using MelsaVex.Provider;
-using MelsaVex.Provider.SWTracker;
 
 namespace MelsaVex.Provider.ActivationHelper
 {

@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using System.Web;
 using System.Windows.Forms;
 
-using MelsaVex.ISBNV3;
 using MelsaVex.Helper.Logger;
 
 namespace MelsaVex.Provider.ActivationHelper

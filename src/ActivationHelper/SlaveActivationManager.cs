@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using System.Web;
 using System.Windows.Forms;
 
-using MelsaVex.ISBNV3;
 using MelsaVex.Helper.Logger;
 
 namespace MelsaVex.Provider.ActivationHelper
@@ -20,6 +19,8 @@ namespace MelsaVex.Provider.ActivationHelper
 		/// </summary>
 		protected SlaveActivationManager(string strOwner) : base(strOwner)
 		{
+			m_SlaveActivationScheduler = new SlaveActivationScheduleThread(this);
+			m_SlaveActivationScheduler.Start();
 		}
 		#endregion Construction and Destructor Functions
 

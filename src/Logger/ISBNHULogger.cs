@@ -1,0 +1,35 @@
+using System;
+
+namespace MelsaVex.Helper.Logger
+{
+    public enum ISBNHULogLevel
+    {
+        ER,
+        WN,
+        DA,
+        Information,
+        Error = ER,
+        ERROR = ER,
+        INFORMATION = Information,
+        INFO = Information
+    }
+
+    /// <summary>
+    /// One logger shared by the library; each entry is one line on standard error.
+    /// </summary>
+    public class ISBNHULogger
+    {
+        private static ISBNHULogger m_insLogger = new ISBNHULogger();
+
+        public static ISBNHULogger GetLogger()
+        {
+            return m_insLogger;
+        }
+
+        public void Log(ISBNHULogLevel eLevel, string strSource, string strFormat, params object[] args)
+        {
+            string strMsg = string.Format(strFormat, args);
+            Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2}: {3}", DateTime.Now, eLevel, strSource, strMsg);
+        }
+    }
+}
