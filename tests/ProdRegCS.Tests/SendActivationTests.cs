@@ -49,11 +49,11 @@ namespace ProdRegCS.Tests
             mgr.RegisterTask(new NormalActivationTask(UUID, REGTYPE.APP, null));
             mgr.RegisterTask(new DailyActivationTask(UUID, REGTYPE.ITDNODE, null));
             mgr.RegisterTask(new NormalActivationTask(UUID, REGTYPE.APPLANGUAGE, "KOR"));
-            Assert.True(TestSupport.WaitFor(() => TestSupport.FindGroup(TestSupport.ReadGroups(mgr), "Service").WaitingTaskListProperty.Count == 3, 5000));
+            Assert.True(TestSupport.WaitFor(() => TestSupport.CountWaiting(mgr, "Service") == 3, 5000));
             int nSeen = ServerLines().Length;
 
             mgr.ActivationNow();
-            Assert.True(TestSupport.WaitFor(() => TestSupport.FindGroup(TestSupport.ReadGroups(mgr), "Service").WaitingTaskListProperty.Count == 1, 60000));
+            Assert.True(TestSupport.WaitFor(() => TestSupport.CountWaiting(mgr, "Service") == 1, 60000));
 
             ActivationTaskGroup service = TestSupport.FindGroup(TestSupport.ReadGroups(mgr), "Service");
             Assert.NotNull(service.GetFinishedTaskByID(UUID + "-APP"));

@@ -59,11 +59,11 @@ namespace ProdRegCS.Tests
         }
 
         /// <summary>
-        /// Reads the log under the manager's own file lock.
+        /// Reads the log under the manager's own file lock, waiting out a master round that holds it.
         /// </summary>
         public static ArrayList ReadGroups(BaseActivationManager mgr)
         {
-            Assert.True(WaitFor(() => mgr.Lock() == enumLockResult.Available, 10000), "log file lock");
+            Assert.True(WaitFor(() => mgr.Lock() == enumLockResult.Available, 60000), "log file lock");
             try
             {
                 mgr.Load();
@@ -89,6 +89,15 @@ namespace ProdRegCS.Tests
         {
             ActivationTaskGroup group = FindGroup(ReadGroups(mgr), strOwner);
             return (group == null) ? null : group.GetWaitingTaskByID(strTaskID);
+        }
+
+        /// <summary>
+        /// The owner's waiting tasks in the log; -1 while the log has no group of that owner yet.
+        /// </summary>
+        public static int CountWaiting(BaseActivationManager mgr, string strOwner)
+        {
+            ActivationTaskGroup group = FindGroup(ReadGroups(mgr), strOwner);
+            return (group == null) ? -1 : group.WaitingTaskListProperty.Count;
         }
 
         public static BaseThreadObj Scheduler(BaseActivationManager mgr, string strField)
