@@ -14,11 +14,11 @@ namespace ActivationExample
     /// </summary>
     public class Program
     {
-        private const string Usage = "usage: ActivationExample master|slave OWNER UUID TASK... (TASK: REGTYPE, daily:REGTYPE, off:REGTYPE or on:REGTYPE)";
+        private const string Usage = "usage: ActivationExample master|slave OWNER UUID [TASK...] (TASK: REGTYPE, daily:REGTYPE, off:REGTYPE or on:REGTYPE)";
 
         public static int Main(string[] args)
         {
-            if (args.Length < 4 || (args[0] != "master" && args[0] != "slave") || args[1].Length == 0 || args[2].Length == 0)
+            if (args.Length < 3 || (args[0] != "master" && args[0] != "slave") || args[1].Length == 0 || args[2].Length == 0)
             {
                 Console.WriteLine(Usage);
                 return 2;
