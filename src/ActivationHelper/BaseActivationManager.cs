@@ -340,13 +340,14 @@ namespace MelsaVex.Provider.ActivationHelper {
         /// <summary>
         /// The file holds Base64 text of DPAPI-protected bytes, tied to the machine rather than the
         /// user, wrapping XML in the system default encoding. Save must write exactly this chain in
-        /// reverse.
+        /// reverse. An empty file, as Lock creates it on first use, loads as no groups; a file that
+        /// cannot be decoded reports false, so callers do not save over it.
         /// </summary>
         internal virtual bool Load() {
             bool bDone = true;
 
             try {
-                if(m_fsActivationLog != null) {
+                if(m_fsActivationLog != null && m_fsActivationLog.Length > 0) {
                     StreamReader MyReader = new System.IO.StreamReader(m_fsActivationLog);
                     string strProtectedMsg = MyReader.ReadToEnd();
                     byte[] rawData = Convert.FromBase64String(strProtectedMsg);
@@ -379,6 +380,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                 }
             }
             catch(Exception e) {
+                bDone = false;
                 ISBNHULogger.GetLogger().Log( ISBNHULogLevel.ER
                                     , "BaseActivationManager.Load()"
                                     , "Exception -- {0}", e.Message);

@@ -112,15 +112,16 @@ namespace MelsaVex.Provider.ActivationHelper {
                                 
                                 m_BaseActivationManager.Save();
                             }
-                        } //End of if(m_BaseActivationManager.Load())
 
-                        // Only the tasks in the snapshot are removed, even if Load or Save failed.
-                        // This is done by ID, so entries added during the round survive.
-                        foreach(BaseActivationTask curTask in regTaskList) {
-                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
-                                , "Remove registering task - ID: {0}", curTask.TaskIDProperty);
-                            m_BaseActivationManager.ClearRegisteringTask(curTask.TaskIDProperty);
-                        }
+                            // Only the tasks in the snapshot are removed, and only once the log
+                            // loaded; if it did not, they stay queued for the next round. This is
+                            // done by ID, so entries added during the round survive.
+                            foreach(BaseActivationTask curTask in regTaskList) {
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                    , "Remove registering task - ID: {0}", curTask.TaskIDProperty);
+                                m_BaseActivationManager.ClearRegisteringTask(curTask.TaskIDProperty);
+                            }
+                        } //End of if(m_BaseActivationManager.Load())
                     }//End of if(regTaskList.Count > 0)
                     else
                         ISBNHULogger.GetLogger().Log(ISBNHULogLevel.WN, "RegisterTaskThread.Run()", "{0}", "No task need to register");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using Xunit;
 
 using MelsaVex.Helper.BaseThread;
@@ -98,6 +99,26 @@ namespace ProdRegCS.Tests
             ArrayList queued = mgr.GetRegisteringTaskList();
             Assert.Equal(2, queued.Count);
             Assert.Equal(UUID + "-POWER", ((BaseActivationTask)queued[0]).TaskIDProperty);
+        }
+
+        [Fact]
+        public void RegisterTaskKeepsQueuedTasksWhileLogCannotBeRead()
+        {
+            BaseActivationManager mgr = MasterActivationManager.GetActivationManager("Service");
+            RegisterAndWait(mgr, new NormalActivationTask(UUID, REGTYPE.USB, null));
+            // With the threads stopped, the test runs the register rounds itself.
+            mgr.DeleteActivationManager();
+            mgr.RegisterTask(new NormalActivationTask(UUID, REGTYPE.APP, null));
+            File.WriteAllText(ManagerReset.LogPath, "not a log");
+
+            new RegisterTaskThread(mgr).Run();
+            Assert.Equal("not a log", File.ReadAllText(ManagerReset.LogPath));
+            Assert.Single(mgr.GetRegisteringTaskList());
+
+            File.Delete(ManagerReset.LogPath);
+            new RegisterTaskThread(mgr).Run();
+            Assert.NotNull(TestSupport.FindWaiting(mgr, "Service", UUID + "-APP"));
+            Assert.Empty(mgr.GetRegisteringTaskList());
         }
 
         [Fact]
