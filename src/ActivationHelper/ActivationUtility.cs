@@ -26,23 +26,25 @@ namespace MelsaVex.Provider.ActivationHelper
                 // 1. Init mapping table
                 if (m_htLanguagesMappingTable == null)
                 {
-                    m_htLanguagesMappingTable = new Hashtable();
+                    // Filled before it is published, so another thread never sees a part of it.
+                    Hashtable htTable = new Hashtable();
 
-                    m_htLanguagesMappingTable.Add("CHS", "CHS");
+                    htTable.Add("CHS", "CHS");
                     // Several regional variants fold into the same code: ZHI to CHS, ZHH and ZHM
                     // to CHT.
-                    m_htLanguagesMappingTable.Add("ZHI", "CHS");
-                    m_htLanguagesMappingTable.Add("CHT", "CHT");
-                    m_htLanguagesMappingTable.Add("ZHH", "CHT");
-                    m_htLanguagesMappingTable.Add("ZHM", "CHT");
-                    m_htLanguagesMappingTable.Add("DEU", "DEU");
-                    m_htLanguagesMappingTable.Add("ENU", "ENU");
-                    m_htLanguagesMappingTable.Add("PTB", "PTB");
-                    m_htLanguagesMappingTable.Add("JPN", "JPN");
-                    m_htLanguagesMappingTable.Add("KOR", "KOR");
-                    m_htLanguagesMappingTable.Add("ESN", "ESN");
-                    m_htLanguagesMappingTable.Add("FRA", "FRA");
-                    m_htLanguagesMappingTable.Add("RUS", "RUS");
+                    htTable.Add("ZHI", "CHS");
+                    htTable.Add("CHT", "CHT");
+                    htTable.Add("ZHH", "CHT");
+                    htTable.Add("ZHM", "CHT");
+                    htTable.Add("DEU", "DEU");
+                    htTable.Add("ENU", "ENU");
+                    htTable.Add("PTB", "PTB");
+                    htTable.Add("JPN", "JPN");
+                    htTable.Add("KOR", "KOR");
+                    htTable.Add("ESN", "ESN");
+                    htTable.Add("FRA", "FRA");
+                    htTable.Add("RUS", "RUS");
+                    m_htLanguagesMappingTable = htTable;
                 }
 
                 // 2. Get UI language

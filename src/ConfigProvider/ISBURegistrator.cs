@@ -48,6 +48,7 @@ namespace MelsaVex.Provider.ConfigProvider
         /// </summary>
         public bool SBURegister(string strUri)
         {
+            WebBrowser web = null;
             try
             {
                 lock (thisLock)
@@ -55,7 +56,7 @@ namespace MelsaVex.Provider.ConfigProvider
                         bool result = false;
                         // WebBrowser needs a single-threaded apartment thread; created anywhere
                         // else it throws, and the catch returns false.
-                        WebBrowser web = new WebBrowser();
+                        web = new WebBrowser();
 
                         bRegComplete = false;
                         web.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(RegCompleted);
@@ -81,7 +82,6 @@ namespace MelsaVex.Provider.ConfigProvider
                             Application.DoEvents();
                         }
 
-                        web.Dispose();
                         return result;
                 }
             }
@@ -89,6 +89,12 @@ namespace MelsaVex.Provider.ConfigProvider
             {
                 ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "SBURegister()", "Exception -- {0}", e.Message);
                 return false;
+            }
+            finally
+            {
+                // Disposed on every path, also when the URI is not valid or navigation throws.
+                if (web != null)
+                    web.Dispose();
             }
         }
 
