@@ -103,14 +103,14 @@ namespace MelsaVex.Provider.ActivationHelper {
                         // ActiveTask reports whether the task's state changed. The file is
                         // rewritten only when at least one waiting task was actually deactivated.
                         if(bNeedSaved) {
-                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "BaseActivationManager.BaseActivationManager()"
+                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "BaseActivationManager.BaseActivationManager()"
                                 , "{0}", "Save to log file");
 
                             Save();
                         }
                     }
 
-                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "BaseActivationManager.BaseActivationManager()"
+                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "BaseActivationManager.BaseActivationManager()"
                             , "{0}", "Release the log file lock");
                     // The file is released as soon as start-up processing ends, so other processes
                     // and the register thread can take it.
@@ -118,13 +118,13 @@ namespace MelsaVex.Provider.ActivationHelper {
                 }
             }
             catch(Exception e) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.ER, "BaseActivationManager.BaseActivationManager()"
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "BaseActivationManager.BaseActivationManager()"
                     , "Exception -- {0}", e.Message);
 
                 Unlock();
             }
 
-            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "BaseActivationManager.BaseActivationManager()"
+            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "BaseActivationManager.BaseActivationManager()"
                     , "Activation manager owner: {0}; Log filename: {1}", strOwner, m_strFilename);
         }
 
@@ -311,7 +311,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                 eLockResult = enumLockResult.Available;
             }
             catch(Exception e) {
-                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.ER
+                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.Error
                                     , "BaseActivationManager.Lock()"
                                     , "Exception -- {0}", e.Message);
             }
@@ -331,7 +331,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                 }
             }
             catch(Exception e) {
-                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.ER
+                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.Error
                                     , "BaseActivationManager.Unlock()"
                                     , "Exception -- {0}", e.Message);
             }
@@ -381,7 +381,7 @@ namespace MelsaVex.Provider.ActivationHelper {
             }
             catch(Exception e) {
                 bDone = false;
-                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.ER
+                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.Error
                                     , "BaseActivationManager.Load()"
                                     , "Exception -- {0}", e.Message);
             }
@@ -419,7 +419,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                 }
             }
             catch(Exception e) {
-                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.ER
+                ISBNHULogger.GetLogger().Log( ISBNHULogLevel.Error
                                     , "BaseActivationManager.Save()"
                                     , "Exception -- {0}", e.Message);
             }

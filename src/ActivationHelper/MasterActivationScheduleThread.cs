@@ -30,13 +30,13 @@ namespace MelsaVex.Provider.ActivationHelper
 			// The 30 second delay starts the main instance after the secondary one, which waits 20
 			// seconds, so their first rounds are less likely to contend for the log lock.
 			System.Threading.Thread.Sleep(30*1000); // Sleep for 30 seconds
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFO, "MasterActivationScheduleThread.OnStart()", "{0}", "Routine thread is start");
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "MasterActivationScheduleThread.OnStart()", "{0}", "Routine thread is start");
 		}
 
 		public override void OnStop()
 		{
 			base.OnStop();
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFO, "MasterActivationScheduleThread.OnStop()", "{0}", "Routine thread is stopped");
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "MasterActivationScheduleThread.OnStop()", "{0}", "Routine thread is stopped");
 		}
 
 		public override void Run()
@@ -48,7 +48,7 @@ namespace MelsaVex.Provider.ActivationHelper
 				if (m_MasterActivationManager == null)
 					return;
 
-				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 					"MasterActivationScheduleThread.Run()", "{0}", "Acquiring log file lock");
 				locked = enumLockResult.InUse;
 				// Polls every 5 seconds until Lock() returns something other than InUse; there is
@@ -62,7 +62,7 @@ namespace MelsaVex.Provider.ActivationHelper
 				// run only under it.
 				if (locked == enumLockResult.Available)
 				{
-					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 						"MasterActivationScheduleThread.Run()", "{0}", "Obtained log file lock");
 					if (m_MasterActivationManager.Load())
 					{
@@ -78,7 +78,7 @@ namespace MelsaVex.Provider.ActivationHelper
 							BaseActivationTask theActivationTask = GetReadyTask();
 							if (theActivationTask == null)
 							{
-								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 									"MasterActivationScheduleThread.Run()", "{0}", "No task ready to go");
 								break;
 							}
@@ -88,7 +88,7 @@ namespace MelsaVex.Provider.ActivationHelper
 							{
 								bSaveLog |= theActivationTask.OnSuccess(m_MasterActivationManager);
 
-								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 									"MasterActivationScheduleThread.Run()", "Successfully sent activation -- ID: {0}",
 									theActivationTask.TaskIDProperty);
 								// After a success, the loop looks for another ready task in the
@@ -98,7 +98,7 @@ namespace MelsaVex.Provider.ActivationHelper
 							else if (eResult == enumActivationResult.Failed)
 							{
 								bSaveLog |= theActivationTask.OnFailed();
-								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+								ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 									"MasterActivationScheduleThread.Run()", "{0}", "Failed to send activation");
 								// A failure ends the round; remaining ready tasks wait for the
 								// next 10 minute round.
@@ -107,7 +107,7 @@ namespace MelsaVex.Provider.ActivationHelper
 
 							// Reached when SendActivation returns NotStart; the task stays waiting
 							// and the round ends.
-							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFO,
+							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 								"MasterActivationScheduleThread.Run()", "A ready to go task was NOT sent. Task ID:{0}",
 								theActivationTask.TaskIDProperty);
 							break;
@@ -115,26 +115,26 @@ namespace MelsaVex.Provider.ActivationHelper
 
 						if (bSaveLog)
 						{
-							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 								"MasterActivationScheduleThread.Run()", "{0}", "Save to log file");
 							m_MasterActivationManager.Save();
 						}
 					}
-					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 						"MasterActivationScheduleThread.Run()", "{0}", "Release the log file lock");
 					m_MasterActivationManager.Unlock();
 				}
 			}
 			catch (Exception err)
 			{
-				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.ERROR, 
+				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, 
 					"MasterActivationScheduleThread.Run()", "Exception -- {0}", err.Message);
 				
 				// Unlock runs here even if the exception came before the lock was obtained.
 				m_MasterActivationManager.Unlock();
 			}
 
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 				"MasterActivationScheduleThread.Run()", "{0}", "A round of routine thread is completed");
 		}
 

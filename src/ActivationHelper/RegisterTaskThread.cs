@@ -23,23 +23,23 @@ namespace MelsaVex.Provider.ActivationHelper {
         public override void OnStart() {
             base.OnStart();
 
-            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.OnStart()", "{0}", "Routine thread is start"); 
+            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.OnStart()", "{0}", "Routine thread is start"); 
         }
 
         public override void OnStop() {
             base.OnStop();
 
-            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.OnStop()", "{0}", "Routine thread is stopped");
+            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.OnStop()", "{0}", "Routine thread is stopped");
         }
 
         public override void Run() {
             if(m_BaseActivationManager == null) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.WN, "RegisterTaskThread.Run()", "{0}", "m_BaseActivationManager = null");
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "RegisterTaskThread.Run()", "{0}", "m_BaseActivationManager = null");
                 return;
             }
 
             try {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()", "{0}", "Acquiring log file lock");
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()", "{0}", "Acquiring log file lock");
                 enumLockResult eLockResult = enumLockResult.InUse;
                 // Unlike the constructor's bounded retries, this waits without limit, retrying
                 // every 500 ms until the file can be opened.
@@ -52,7 +52,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                 }
 
                 if(eLockResult == enumLockResult.Available) {
-                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()", "{0}", "Obtained log file lock");
+                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()", "{0}", "Obtained log file lock");
 
                     // The snapshot is taken after the lock is held. Tasks queued after this point
                     // stay in the list for the next wakeup.
@@ -66,12 +66,12 @@ namespace MelsaVex.Provider.ActivationHelper {
                             ActivationTaskGroup curActivationTaskGroup = m_BaseActivationManager.GetCurrentActivationManagerTaskGroup();
                             if(curActivationTaskGroup != null) {
                                 foreach(BaseActivationTask regTask in regTaskList) {
-                                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                         , "Registering task, ID: {0}", regTask.TaskIDProperty);
 
                                     BaseActivationTask curTask = curActivationTaskGroup.GetWaitingTaskByID(regTask.TaskIDProperty);
                                     if(curTask != null) {
-                                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                             , "Active a existing task - task ID: {0}", curTask.TaskIDProperty);
 
                                         // An already waiting task keeps its logged data and only
@@ -81,7 +81,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                                         curTask = curActivationTaskGroup.GetFinishedTaskByID(regTask.TaskIDProperty);
                                         // A task already in the finished list is not queued again.
                                         if(curTask == null) {
-                                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                                 , "Add a new task - task ID: {0}", regTask.TaskIDProperty);
 
                                             curActivationTaskGroup.WaitingTaskListProperty.Add(regTask);
@@ -91,7 +91,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                                 }
                             }
                             else {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                     , "Register tasks into a new task group - group name: {0}", m_BaseActivationManager.ActivationManagerOwnerProperty);
 
                                 // There is no group yet for this owner, so every queued task goes
@@ -107,7 +107,7 @@ namespace MelsaVex.Provider.ActivationHelper {
                             }
 
                             if(bNeedSaved) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                     , "{0}", "Save to log file");
                                 
                                 m_BaseActivationManager.Save();
@@ -117,28 +117,28 @@ namespace MelsaVex.Provider.ActivationHelper {
                             // loaded; if it did not, they stay queued for the next round. This is
                             // done by ID, so entries added during the round survive.
                             foreach(BaseActivationTask curTask in regTaskList) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                                     , "Remove registering task - ID: {0}", curTask.TaskIDProperty);
                                 m_BaseActivationManager.ClearRegisteringTask(curTask.TaskIDProperty);
                             }
                         } //End of if(m_BaseActivationManager.Load())
                     }//End of if(regTaskList.Count > 0)
                     else
-                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.WN, "RegisterTaskThread.Run()", "{0}", "No task need to register");
+                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "RegisterTaskThread.Run()", "{0}", "No task need to register");
 
-                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()"
+                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()"
                             , "{0}", "Release the log file lock");
                     m_BaseActivationManager.Unlock();
                 }
             }
             catch(Exception e) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.ER, "RegisterTaskThread.Run()", "Exception -- {0}", e.Message);
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "RegisterTaskThread.Run()", "Exception -- {0}", e.Message);
                 // If a failure happens after the lock was taken, this releases it so the next
                 // round or other processes can open the file.
                 m_BaseActivationManager.Unlock();
             }
 
-            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DA, "RegisterTaskThread.Run()", "{0}", "A round of routine thread is completed");
+            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "RegisterTaskThread.Run()", "{0}", "A round of routine thread is completed");
         }
         #endregion Override
         #endregion Function Section

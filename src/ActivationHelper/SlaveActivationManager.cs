@@ -53,7 +53,7 @@ namespace MelsaVex.Provider.ActivationHelper
 
 		public override void DeleteActivationManager()
 		{
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 				"SlaveActivationManager.DeleteActivationManager()", "{0}", "Delete slave activation manager is invoked");
 			if (m_SlaveActivationScheduler != null)
 			{

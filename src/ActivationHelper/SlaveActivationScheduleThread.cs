@@ -27,13 +27,13 @@ namespace MelsaVex.Provider.ActivationHelper
 			// The 20 second delay is shorter than the main instance's 30 seconds, so the secondary
 			// instance takes the lock first on a shared start.
 			System.Threading.Thread.Sleep(20*1000); // Sleep for 20 seconds
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFO, "SlaveActivationScheduleThread.OnStart()", "{0}", "Routine thread is start");
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "SlaveActivationScheduleThread.OnStart()", "{0}", "Routine thread is start");
 		}
 
 		public override void OnStop()
 		{
 			base.OnStop();
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFO, "SlaveActivationScheduleThread.OnStop()", "{0}", "Routine thread is stopped");
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, "SlaveActivationScheduleThread.OnStop()", "{0}", "Routine thread is stopped");
 		}
 
 		/// <summary>
@@ -48,7 +48,7 @@ namespace MelsaVex.Provider.ActivationHelper
 				if (m_SlaveActivationManager == null)
 					return;
 
-				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 					"SlaveActivationScheduleThread.Run()", "{0}", "Acquiring log file lock");
 				locked = enumLockResult.InUse;
 				// Waits in 5 second steps with no limit while another instance holds the log lock.
@@ -59,7 +59,7 @@ namespace MelsaVex.Provider.ActivationHelper
 
 				if (locked == enumLockResult.Available)
 				{
-					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 						"SlaveActivationScheduleThread.Run()", "{0}", "Obtained log file lock");
 					if (m_SlaveActivationManager.Load())
 					{
@@ -67,26 +67,26 @@ namespace MelsaVex.Provider.ActivationHelper
 						// and leaves the file untouched otherwise.
 						if (CalcPendingTaskActivationCount())
 						{
-							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+							ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 								"SlaveActivationScheduleThread.Run()", "{0}", "Save to log file");
 							m_SlaveActivationManager.Save();
 						}
 					}
-					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION, 
+					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information, 
 						"SlaveActivationScheduleThread.Run()", "{0}", "Release the log file lock");
 					m_SlaveActivationManager.Unlock();
 				}
 			}
 			catch (Exception err)
 			{
-				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.ERROR, 
+				ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, 
 					"SlaveActivationScheduleThread.Run()", "Exception -- {0}", err.Message);
 				
 				// Runs even if the failure happened before the lock was taken.
 				m_SlaveActivationManager.Unlock();
 			}
 
-			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.INFORMATION,
+			ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
 				"SlaveActivationScheduleThread.Run()", "{0}", "A round of routine thread is completed");
 		}
 

@@ -4,14 +4,9 @@ namespace MelsaVex.Helper.Logger
 {
     public enum ISBNHULogLevel
     {
-        ER,
-        WN,
-        DA,
-        Information,
-        Error = ER,
-        ERROR = ER,
-        INFORMATION = Information,
-        INFO = Information
+        Error,
+        Warning,
+        Information
     }
 
     /// <summary>
