@@ -21,10 +21,10 @@ namespace MelsaVex.Provider.ActivationHelper
         private string m_strTaskID;
         private bool m_bActive;
 
-        public ActiveDeactiveTaskThread(BaseActivationManager BaseActivationManager, string strTaskID, bool bActive)
+        public ActiveDeactiveTaskThread(BaseActivationManager baseActivationManager, string strTaskID, bool bActive)
             : base(0)
         {
-            m_BaseActivationManager = BaseActivationManager;
+            m_BaseActivationManager = baseActivationManager;
             m_strTaskID = strTaskID;
             m_bActive = bActive;
         }
@@ -81,26 +81,26 @@ namespace MelsaVex.Provider.ActivationHelper
 
                     if (m_BaseActivationManager.Load())
                     {
-                        ActivationTaskGroup activationTaskGroupobj = m_BaseActivationManager.GetCurrentActivationManagerTaskGroup();
+                        ActivationTaskGroup curActivationTaskGroup = m_BaseActivationManager.GetCurrentActivationManagerTaskGroup();
 
                         // Set Active flag
-                        if (null != activationTaskGroupobj)
+                        if (null != curActivationTaskGroup)
                         {
                             // Accumulates whether any flag actually changed, so the file is
                             // rewritten only when the on-disk state differs.
                             bool bActiveDeactive = false;
 
-                            // Active the info data collector thread
-                            BaseActivationTask infoDataCollectorTask = activationTaskGroupobj.GetWaitingTaskByID(m_strTaskID);
+                            // Find the task in the waiting list
+                            BaseActivationTask curTask = curActivationTaskGroup.GetWaitingTaskByID(m_strTaskID);
 
-                            if (null != infoDataCollectorTask)
+                            if (null != curTask)
                             {
                                 // ActiveTask returns true only on a real change; a base task
                                 // always returns false and is never saved here.
-                                bActiveDeactive = bActiveDeactive | infoDataCollectorTask.ActiveTask(m_bActive);
+                                bActiveDeactive = bActiveDeactive | curTask.ActiveTask(m_bActive);
                                 ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Information,
                                     "DeactiveTaskThread.Run()", 
-                                    "Deactive task from log file - ID: {0}", infoDataCollectorTask.TaskIDProperty
+                                    "Deactive task from log file - ID: {0}", curTask.TaskIDProperty
                                     );
                             }
                             if (bActiveDeactive)

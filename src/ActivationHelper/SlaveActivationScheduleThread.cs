@@ -15,10 +15,10 @@ namespace MelsaVex.Provider.ActivationHelper
 	{
 		private SlaveActivationManager 		m_SlaveActivationManager = null;
 
-		public SlaveActivationScheduleThread(SlaveActivationManager SlaveActivationManager)
+		public SlaveActivationScheduleThread(SlaveActivationManager slaveActivationManager)
 			: base(600 * 1000, System.Threading.ApartmentState.STA) // 10 minutes
 		{
-			m_SlaveActivationManager = SlaveActivationManager;
+			m_SlaveActivationManager = slaveActivationManager;
 		}
 
 		public override void OnStart()
