@@ -160,7 +160,7 @@ namespace MelsaVex.Provider.ActivationHelper
         /// <returns>Type: BaseActivationTask -- found a task in waiting list; null -- none task is match with the specific task ID</returns>
         public BaseActivationTask GetWaitingTaskByID(string strTaskID)
         {
-            BaseActivationTask reflectTask = null;
+            BaseActivationTask foundTask = null;
             if ((null != m_WaitingTasksList) &&
                 !(string.IsNullOrEmpty(strTaskID)))
             {
@@ -168,12 +168,12 @@ namespace MelsaVex.Provider.ActivationHelper
                 {
                     if (task.IsSameTask(strTaskID))
                     {
-                        reflectTask = task;
+                        foundTask = task;
                         break;
                     }
                 }
             }
-            return reflectTask;
+            return foundTask;
         }
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace MelsaVex.Provider.ActivationHelper
         /// <returns>Type: BaseActivationTask -- found a task in finished list; null -- none task is match with the specific task ID</returns>
         public BaseActivationTask GetFinishedTaskByID(string strTaskID)
         {
-            BaseActivationTask reflectTask = null;
+            BaseActivationTask foundTask = null;
             if ((null != m_FinishedTasksList) &&
                 !(string.IsNullOrEmpty(strTaskID)))
             {
@@ -191,12 +191,12 @@ namespace MelsaVex.Provider.ActivationHelper
                 {
                     if (task.IsSameTask(strTaskID))
                     {
-                        reflectTask = task;
+                        foundTask = task;
                         break;
                     }
                 }
             }
-            return reflectTask;
+            return foundTask;
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace MelsaVex.Provider.ActivationHelper
         }
 
         /// <summary>
-        /// Calculate UUID from Platform ID with the specified RegType..
+        /// Makes the task ID from the UUID and the specified RegType.
         /// </summary>
         /// <param name="strUUID"></param>
         /// <param name="eRegType"></param>

@@ -31,11 +31,11 @@ namespace MelsaVex.Provider.ActivationHelper
         }
 
         public DailyActivationTask(
-            string strTaskID,
+            string strUUID,
             REGTYPE eRegType,
             string strParam
             )
-            : base(strTaskID, eRegType, strParam)
+            : base(strUUID, eRegType, strParam)
         {
             m_bIsActive = true;
             m_nPendingActivationCount = 0;

@@ -8,8 +8,8 @@ namespace MelsaVex.Provider.ActivationHelper
         : base("", REGTYPE.APP, null)
         {
         }
-        public NormalActivationTask(string strTaskID, REGTYPE eRegType, string strParam)
-        : base (strTaskID, eRegType, strParam)
+        public NormalActivationTask(string strUUID, REGTYPE eRegType, string strParam)
+        : base (strUUID, eRegType, strParam)
         {
         }
 
@@ -33,17 +33,17 @@ namespace MelsaVex.Provider.ActivationHelper
             // A null manager leaves both lists untouched and reports failure.
             if (baseActivationManager != null)
             {
-                string  strStaticGuid;
+                string  strGroupName;
 
-                strStaticGuid = baseActivationManager.RemoveFromWaitingList(m_strTaskID);
-                // add to finished with Static GUID
-                if (!string.IsNullOrEmpty(strStaticGuid))
+                strGroupName = baseActivationManager.RemoveFromWaitingList(m_strTaskID);
+                // add to the finished list of the same group
+                if (!string.IsNullOrEmpty(strGroupName))
                 {
-                    baseActivationManager.AddToFinishedList(this, strStaticGuid);
+                    baseActivationManager.AddToFinishedList(this, strGroupName);
                 }
 
-                // Reports true whenever a manager is given, even when no GUID came back and the
-                // task was only dropped from the waiting list.
+                // Reports true whenever a manager is given, even when no group name came back and
+                // the task was only dropped from the waiting list.
                 bResult = true;
             }
 
